@@ -157,5 +157,5 @@ public sealed record DeviceIdentity(string DeviceId, string Source,
     public static string Hash(string text) =>
         // Οι πρώτοι 40 δεκαεξαδικοί χαρακτήρες, με πεζά.
         Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-            Encoding.UTF8.GetBytes(text))).Substring(0, 40).ToLowerInvariant();
+            System.Text.Encoding.UTF8.GetBytes(text))).Substring(0, 40).ToLowerInvariant();
 }

@@ -103,7 +103,7 @@ public static class SmbiosReader
             if (area[i] != 0) continue;
             // Κενό κείμενο (διαδοχικά μηδενικά) δεν προστίθεται.
             if (i > start)
-                result.Add(Encoding.ASCII.GetString(area.Slice(start, i - start)).Trim());
+                result.Add(System.Text.Encoding.ASCII.GetString(area.Slice(start, i - start)).Trim());
             start = i + 1;
         }
         return result;

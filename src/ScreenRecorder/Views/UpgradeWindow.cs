@@ -32,7 +32,7 @@ public partial class UpgradeWindow : Window
 
         // A key that stopped working says so here, and gives the customer the key back
         // to retry with. One that was never there shows the plain upgrade page instead.
-        if (license.Record is { } stored && license.Plan is LicensePlan.Free)
+        if (license.Record is { } stored && license.Plan is Plan.Free)
         {
             IntroText.Text = stored.LastStatus == "expired"
                 || stored.IsExpiredOn(DateTime.Now)

@@ -94,7 +94,7 @@ public sealed class LicenseClient
         {
             var body = BuildBody(action, key, device, previousDeviceId, reason);
             using var content = new StringContent(
-                JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+                JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
             using var response = await Http
                 .PostAsync(_apiUrl, content, timeout.Token).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return null;

@@ -54,9 +54,9 @@ public partial class MainWindow : Window
 
         _viewModel.Settings.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName is nameof(AppSettings.StartStopHotkey)
-                or nameof(AppSettings.PauseResumeHotkey)
-                or nameof(AppSettings.SelectAreaHotkey)
+            if (e.PropertyName is nameof(RecordingSettings.StartStopHotkey)
+                or nameof(RecordingSettings.PauseResumeHotkey)
+                or nameof(RecordingSettings.SelectAreaHotkey)
                 && !_hotkeys.IsSuspended)
             {
                 ApplyHotkeys();
