@@ -48,6 +48,7 @@ public sealed class RecordingSettings : ObservableObject
     HotkeyGesture _pauseResumeHotkey = new(HotkeyGesture.Control | HotkeyGesture.Shift, 0x50); // Ctrl+Shift+P
     HotkeyGesture _selectAreaHotkey = new(HotkeyGesture.Control | HotkeyGesture.Shift, 0x41);  // Ctrl+Shift+A
     ProPreferences? _proStash;
+    DateTime? _lastUpdateCheck;
 
     public RecordingSource Source { get => _source; set => Set(ref _source, value); }
 
@@ -102,7 +103,7 @@ public sealed class RecordingSettings : ObservableObject
     public bool WebcamMirror { get => _webcamMirror; set => Set(ref _webcamMirror, value); }
 
     /// <summary>The camera size for a webcam-only recording: "" for the camera's default, else "WxH".</summary>
-    public string WebcamOnlySize { get => _webcamOnlySize; set => Set(ref _webcamOnlySize, value); }
+    public string WebcamOnlySize { get => _webcamOnlySize; set => Set(ref _webcamOnlySize, value ?? ""); }
 
     public string OutputFolder { get => _outputFolder; set => Set(ref _outputFolder, value); }
 
@@ -116,6 +117,9 @@ public sealed class RecordingSettings : ObservableObject
 
     /// <summary>The Pro choices the free plan set aside; null when there are none.</summary>
     public ProPreferences? ProStash { get => _proStash; set => Set(ref _proStash, value); }
+
+    /// <summary>When an update check last got an answer; the startup check asks at most once a day.</summary>
+    public DateTime? LastUpdateCheck { get => _lastUpdateCheck; set => Set(ref _lastUpdateCheck, value); }
 
     /// <summary>
     /// Raises PropertyChanged for a value that did not change, so a control that showed

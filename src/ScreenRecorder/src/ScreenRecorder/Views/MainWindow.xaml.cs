@@ -225,7 +225,7 @@ public partial class MainWindow : Window
         };
 
         // The dialog is owned by the settings window while that is open, otherwise by this window.
-        Window? owner = OwnedWindows.OfType<SettingsWindow>().FirstOrDefault() ?? this;
+        Window? owner = (Window?)OwnedWindows.OfType<SettingsWindow>().FirstOrDefault() ?? this;
 
         if (dialog.ShowDialog(owner) == true)
         {
@@ -249,6 +249,15 @@ public partial class MainWindow : Window
     private void OnMinimiseClick(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
 
     private void OnCloseClick(object sender, RoutedEventArgs e) => Close();
+
+    /// <summary>The window has no title bar, so its header row is what moves it.</summary>
+    private void OnHeaderMouseDown(object sender, MouseButtonEventArgs e)
+    {
+        if (e.ButtonState == MouseButtonState.Pressed)
+        {
+            DragMove();
+        }
+    }
 
     // One menu for help and feedback, opened below the help button.
     private void OnHelpClick(object sender, RoutedEventArgs e)
