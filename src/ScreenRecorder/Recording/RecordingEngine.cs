@@ -191,7 +191,11 @@ public sealed class RecordingEngine : IDisposable
 
         var source = FrameSourceFactory.Create(target, _settings.FrameRate, _settings.ShowCursor, out string? fallbackReason);
         if (fallbackReason is not null) _warnings.Add(fallbackReason);
-        if (source is WgcFrameSource wgc) wgc.Closed += () => Fault("The window or display being recorded has closed.");
+        if (source is WgcFrameSource wgc)
+        {
+            wgc.Closed += () => Fault("The window or display being recorded has closed.");
+            wgc.CaptureError += ex => { lock (_warnings) _warnings.Add("A frame could not be captured: " + ex.Message); };
+        }
         return source;
     }
 
@@ -379,8 +383,10 @@ public sealed class RecordingEngine : IDisposable
         Dispose();
 
         var file = new FileInfo(_outputPath);
+        List<string> warnings;
+        lock (_warnings) warnings = _warnings.ToList();
         return finished && file.Exists && file.Length > 0
-            ? new RecordingSummary(_outputPath, _clock.Elapsed, file.Length, _frame.Width, _frame.Height, _warnings.ToList())
+            ? new RecordingSummary(_outputPath, _clock.Elapsed, file.Length, _frame.Width, _frame.Height, warnings)
             : null;
     }
 
