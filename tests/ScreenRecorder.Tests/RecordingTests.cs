@@ -69,6 +69,7 @@ public sealed class RecordingTests : IDisposable
         var audio = streams.Single(s => s.GetProperty("codec_type").GetString() == "audio");
         Assert.Equal("h264", video.GetProperty("codec_name").GetString());
         Assert.Equal((332, 222), (video.GetProperty("width").GetInt32(), video.GetProperty("height").GetInt32()));
+        Assert.Equal(("bt709", "tv"), (video.GetProperty("color_space").GetString(), video.GetProperty("color_range").GetString()));
         Assert.Equal("aac", audio.GetProperty("codec_name").GetString());
         foreach (var stream in streams)
             Assert.InRange(Seconds(stream) - summary.Duration.TotalSeconds, -0.15, 0.15);
@@ -77,7 +78,7 @@ public sealed class RecordingTests : IDisposable
     static JsonElement Probe(string file)
     {
         var start = new ProcessStartInfo("ffprobe") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { "-v", "error", "-show_entries", "stream=codec_type,codec_name,width,height,duration", "-of", "json", file })
+        foreach (var arg in new[] { "-v", "error", "-show_entries", "stream=codec_type,codec_name,width,height,duration,color_space,color_range", "-of", "json", file })
             start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
         string json = process.StandardOutput.ReadToEnd();

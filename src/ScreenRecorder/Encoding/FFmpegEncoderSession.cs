@@ -25,12 +25,17 @@ public sealed class FFmpegEncoderSession : IDisposable
         string codec, int videoBitrateKbps, bool withAudio, int audioBitrateKbps)
     {
         string pipe = "recordangle-" + Guid.NewGuid().ToString("N");
+
+        // ImageOps.BgraToNv12 writes BT.709 video range. The input says so, so no ffmpeg converts it,
+        // and the file says so, so players do not take a small picture for BT.601.
+        string[] bt709 = ["-colorspace", "bt709", "-color_primaries", "bt709", "-color_trc", "bt709", "-color_range", "tv"];
         var args = new List<string>
         {
             "-hide_banner", "-loglevel", "error", "-nostats",
             "-f", "rawvideo", "-pix_fmt", "nv12", "-video_size", $"{width}x{height}",
-            "-framerate", frameRate.ToString(CultureInfo.InvariantCulture), "-i", "-",
+            "-framerate", frameRate.ToString(CultureInfo.InvariantCulture),
         };
+        args.AddRange([.. bt709, "-i", "-"]);
 
         if (withAudio)
         {
@@ -41,10 +46,10 @@ public sealed class FFmpegEncoderSession : IDisposable
                 OperatingSystem.IsWindows() ? @"\\.\pipe\" + pipe : "unix:" + Path.GetTempPath() + "CoreFxPipe_" + pipe]);
         }
 
-        args.AddRange(["-map", "0:v", "-c:v", codec, "-b:v", videoBitrateKbps + "k", "-pix_fmt", "yuv420p"]);
+        args.AddRange(["-map", "0:v", "-c:v", codec, "-b:v", videoBitrateKbps + "k", "-pix_fmt", "yuv420p", .. bt709]);
         if (codec == "libx264") args.AddRange(["-preset", "veryfast"]); // keeps up in real time on ordinary CPUs
         if (withAudio) args.AddRange(["-map", "1:a", "-c:a", "aac", "-b:a", audioBitrateKbps + "k"]);
-        args.AddRange(["-movflags", "+faststart", "-y", outputPath]);
+        args.AddRange(["-y", outputPath]);
 
         var start = new ProcessStartInfo(ffmpeg)
         {

@@ -38,7 +38,7 @@ public sealed class RecordingEngine : IDisposable
     byte[] _nv12 = [];
     string _outputPath = "";
     Rectangle? _region;
-    bool _webcamOnly, _leftDown, _rightDown, _disposed;
+    bool _webcamOnly, _leftDown, _rightDown, _cameraStopped, _disposed;
     int _faulted;
 
     /// <summary>The source and ffmpeg path are for tests; by default the engine opens the real ones.</summary>
@@ -161,6 +161,8 @@ public sealed class RecordingEngine : IDisposable
         _encoder = new FFmpegEncoderSession(ffmpeg, _outputPath, size.Width, size.Height, _settings.FrameRate,
             codec, _settings.VideoBitrateKbps, withAudio, _settings.AudioBitrateKbps);
 
+        // Sound heard while the encoder started is dropped, so the track starts with the picture.
+        Audio?.DiscardBuffered();
         _clock.Start();
         State = RecordingState.Recording;
         _videoThread = new Thread(VideoLoop) { IsBackground = true, Name = "Recording video" };
@@ -258,6 +260,13 @@ public sealed class RecordingEngine : IDisposable
 
                 if (_source is WebcamFrameSource { ReaderStoppedReason: { } why })
                     Fault("The webcam stopped recording: " + why + ".");
+
+                // The overlay camera stopping is said once; the recording goes on with its last picture.
+                if (!_cameraStopped && _camera is { ReaderStoppedReason: { } cameraWhy })
+                {
+                    _cameraStopped = true;
+                    lock (_warnings) _warnings.Add("The webcam overlay stopped during the recording: " + cameraWhy + ".");
+                }
 
                 double now = _clock.ElapsedSeconds;
                 long due = (long)(now * rate) + 1;

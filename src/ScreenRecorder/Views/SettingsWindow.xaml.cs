@@ -140,7 +140,8 @@ public partial class SettingsWindow : Window
 
     /// <summary>
     /// Closing with a hotkey box focused must not leave the hotkeys off. A hotkey still taken is
-    /// said on the main window's status line, as at startup, since this window's note goes with it.
+    /// said on the main window's status line, as at startup, since this window's note goes with it;
+    /// once every hotkey is registered, that line is cleared.
     /// </summary>
     protected override void OnClosed(EventArgs e)
     {
@@ -150,6 +151,10 @@ public partial class SettingsWindow : Window
         {
             _viewModel.StatusText = "Hotkey " + string.Join(", ", _hotkeys.Unavailable.Select(u => u.gesture.DisplayName))
                 + " is in use by another app — choose another in Settings";
+        }
+        else
+        {
+            _viewModel.StatusText = "";
         }
 
         base.OnClosed(e);
