@@ -144,6 +144,22 @@ public sealed class RecordingTests : IDisposable
     }
 
     [Fact]
+    public void AFittedPictureOnePixelShortLeavesNoStaleRow()
+    {
+        // 1366x770 at 720p: a 1276x720 frame, the picture 1276x719.
+        var screen = new FrameBuffer();
+        screen.EnsureSize(1366, 770);
+        ImageOps.Fill(screen, 200, 200, 200);
+        var frame = new FrameBuffer();
+        frame.EnsureSize(1276, 720);
+        ImageOps.Fill(frame, 0, 0, 255); // what the last frame left there, a highlight say
+
+        ImageOps.DrawFitted(screen, new Rectangle(0, 0, 1366, 770), frame);
+
+        Assert.NotEqual(255, frame.Data[719 * frame.Stride + 600 * 4 + 2]);
+    }
+
+    [Fact]
     public void CameraModesAreParsedAndTheBestForASizeChosen()
     {
         const string listOptions = """

@@ -49,7 +49,7 @@ public static class ImageOps
         int dstY = (dst.Height - targetH) / 2;
 
         // Letterbox/pillarbox bars.
-        if (dstX > 0 || dstY > 0)
+        if (targetW != dst.Width || targetH != dst.Height)
             Fill(dst, 0, 0, 0);
 
         ScaleBilinear(src, srcCrop, dst, new Rectangle(dstX, dstY, targetW, targetH));

@@ -396,6 +396,11 @@ namespace ScreenRecorder.Views
             {
                 w = Math.Min(w, (int)Math.Floor(_bounds.Height * ratio));
                 h = (int)Math.Round(w / ratio);
+                if (h < MinSize)
+                {
+                    h = MinSize;
+                    w = (int)Math.Round(h * ratio);
+                }
                 if (h > _bounds.Height)
                 {
                     h = _bounds.Height;
@@ -785,6 +790,8 @@ namespace ScreenRecorder.Views
                     break;
 
                 case Key.Escape:
+                    ((TextBox)sender).Text = (Equals(sender, WidthBox) ? _selection.Width : _selection.Height)
+                        .ToString(CultureInfo.InvariantCulture);
                     Keyboard.Focus(this);
                     Render();
                     e.Handled = true;

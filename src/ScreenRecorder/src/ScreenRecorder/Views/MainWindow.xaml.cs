@@ -43,6 +43,15 @@ public partial class MainWindow : Window
         _viewModel.Updates.InstallerStarted += OnInstallerStarted;
         _viewModel.UpgradeRequested += ShowUpgrade;
 
+        // A recording that ends without a file ends with an error, not RecordingFinished: the indicator goes either way.
+        _viewModel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.IsRecording) && !_viewModel.IsRecording)
+            {
+                CloseIndicator();
+            }
+        };
+
         // Tell the view model whether the window can currently be seen.
         StateChanged += (_, _) => _viewModel.SetWindowVisible(WindowState != WindowState.Minimized && IsVisible);
         IsVisibleChanged += (_, _) => _viewModel.SetWindowVisible(WindowState != WindowState.Minimized && IsVisible);
