@@ -102,6 +102,8 @@ public sealed class AudioCaptureEngine : IDisposable
         ISampleProvider chain = buffered.ToSampleProvider();
         if (chain.WaveFormat.Channels == 1)
             chain = new MonoToStereoSampleProvider(chain);
+        else if (chain.WaveFormat.Channels is 6 or 8)
+            chain = new SurroundToStereoSampleProvider(chain);
         else if (chain.WaveFormat.Channels > 2)
             chain = new MultiplexingSampleProvider(new[] { chain }, 2);
         if (chain.WaveFormat.SampleRate != SampleRate)
@@ -208,5 +210,38 @@ public sealed class AudioCaptureEngine : IDisposable
             try { Capture.StopRecording(); } catch { }
             try { Capture.Dispose(); } catch { }
         }
+    }
+}
+
+/// <summary>
+/// Folds 5.1 (FL FR FC LFE SL SR) or 7.1 (FL FR FC LFE BL BR SL SR) into stereo, so the centre
+/// (speech in films and games) and the surrounds are kept; the LFE is left out, as downmixes do.
+/// </summary>
+public sealed class SurroundToStereoSampleProvider(ISampleProvider source) : ISampleProvider
+{
+    private const float Side = 0.7071f;
+    private readonly int _channels = source.WaveFormat.Channels;
+    private float[] _buffer = Array.Empty<float>();
+
+    public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(source.WaveFormat.SampleRate, 2);
+
+    public int Read(float[] buffer, int offset, int count)
+    {
+        int needed = count / 2 * _channels;
+        if (_buffer.Length < needed) _buffer = new float[needed];
+        int frames = source.Read(_buffer, 0, needed) / _channels;
+        for (int f = 0; f < frames; f++)
+        {
+            int i = f * _channels;
+            float left = _buffer[i] + Side * _buffer[i + 2], right = _buffer[i + 1] + Side * _buffer[i + 2];
+            for (int ch = 4; ch < _channels; ch += 2)
+            {
+                left += Side * _buffer[i + ch];
+                right += Side * _buffer[i + ch + 1];
+            }
+            buffer[offset + 2 * f] = left;
+            buffer[offset + 2 * f + 1] = right;
+        }
+        return frames * 2;
     }
 }
