@@ -105,7 +105,7 @@ public sealed class AudioCaptureEngine : IDisposable
         else if (chain.WaveFormat.Channels is 6 or 8)
             chain = new SurroundToStereoSampleProvider(chain);
         else if (chain.WaveFormat.Channels > 2)
-            chain = new MultiplexingSampleProvider(new[] { chain }, 2);
+            chain = new MultiplexingSampleProvider(new[] { chain }, Channels);
         if (chain.WaveFormat.SampleRate != SampleRate)
             chain = new WdlResamplingSampleProvider(chain, SampleRate);
 

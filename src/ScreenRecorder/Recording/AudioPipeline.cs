@@ -35,7 +35,7 @@ public sealed class AudioPipeline
     public AudioPipeline(AudioCaptureEngine audio, FFmpegEncoderSession encoder, MasterClock clock, RecordingSettings settings)
     { _audio = audio; _encoder = encoder; _clock = clock; _settings = settings; }
 
-    public double TimelineSeconds => SamplesWritten / 48000d;
+    public double TimelineSeconds => SamplesWritten / (double)AudioCaptureEngine.SampleRate;
 
     public void Run(CancellationToken token)
     {
@@ -68,11 +68,11 @@ public sealed class AudioPipeline
     {
         while (true)
         {
-            long owed = (long)(_clock.ElapsedSeconds * 48000d) - SamplesWritten;
+            long owed = (long)(_clock.ElapsedSeconds * AudioCaptureEngine.SampleRate) - SamplesWritten;
             if (owed <= 0) break;
 
             if (_clock.ElapsedSeconds > SettleSeconds)
-                MaxLagMs = Math.Max(MaxLagMs, owed * 1000.0 / 48000d);
+                MaxLagMs = Math.Max(MaxLagMs, owed * 1000.0 / AudioCaptureEngine.SampleRate);
 
             long batch = Math.Min(owed, MaxFramesPerPass);
 
@@ -96,7 +96,7 @@ public sealed class AudioPipeline
                 if (frames > available) SamplesPadded += frames - available;
             }
 
-            int floats = (int)frames * 2;
+            int floats = (int)frames * AudioCaptureEngine.Channels;
             EnsureCapacity(floats);
 
             _audio.ReadMixed(_mixBuffer, (int)frames, _settings.SystemVolume, _settings.MicrophoneVolume);
