@@ -466,7 +466,7 @@ namespace ScreenRecorder.Views
         {
             if (!IsAdjusting || !_settings.WebcamEnabled) return Rectangle.Empty;
 
-            var r = WebcamLayout.Compute(_selection.Width, _selection.Height, MinSize, 9, _settings);
+            var r = WebcamLayout.Compute(_selection.Width, _selection.Height, 16, 9, _settings);
             if (r.IsEmpty) return r;
 
             return new Rectangle(_selection.X + r.X, _selection.Y + r.Y, r.Width, r.Height);
