@@ -62,14 +62,11 @@ public static class ImageOps
         fixed (byte* sBase = src.Data)
         fixed (byte* dBase = dst.Data)
         {
-            byte* sp = sBase;
-            byte* dp = dBase;
-
             for (int y = 0; y < srcRect.Height; y++)
             {
                 Buffer.MemoryCopy(
-                    sp + (srcRect.Y + y) * (long)src.Stride + srcRect.X * 4L,
-                    dp + (dstY + y) * (long)dst.Stride + dstX * 4L,
+                    sBase + (srcRect.Y + y) * (long)src.Stride + srcRect.X * 4L,
+                    dBase + (dstY + y) * (long)dst.Stride + dstX * 4L,
                     rowBytes,
                     rowBytes);
             }
