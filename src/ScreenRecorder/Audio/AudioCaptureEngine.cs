@@ -61,6 +61,7 @@ public sealed class AudioCaptureEngine : IDisposable
             catch (Exception ex)
             {
                 SystemAudioError = "System audio could not be captured: " + ex.Message;
+                _system?.Dispose();
                 _system = null;
             }
         }
@@ -86,6 +87,7 @@ public sealed class AudioCaptureEngine : IDisposable
             catch (Exception ex)
             {
                 MicrophoneError = "Microphone could not be captured: " + ex.Message;
+                _microphone?.Dispose();
                 _microphone = null;
             }
         }
