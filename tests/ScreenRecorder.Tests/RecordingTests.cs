@@ -181,4 +181,22 @@ public sealed class RecordingTests : IDisposable
         Assert.Equal("1920x1080", WebcamSource.ChooseMode(modes, "800x600")!.Size);
         Assert.Null(WebcamSource.ChooseMode([], ""));
     }
+
+    [Fact]
+    public void StoppingAStreamingCameraIsNotReportedAsTheCameraStopping()
+    {
+        // Stands in for ffmpeg: it reports a 32x24 output stream and streams black frames.
+        Directory.CreateDirectory(_folder);
+        string camera = Path.Combine(_folder, "camera.sh");
+        File.WriteAllText(camera, "#!/bin/sh\necho 'Output #0, rawvideo, to pipe:' >&2\necho '  Stream #0:0: Video: rawvideo, bgra, 32x24' >&2\nexec cat /dev/zero\n");
+        File.SetUnixFileMode(camera, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var source = new WebcamSource(camera, "Camera");
+        source.Start();
+        Assert.Null(source.Error);
+        Assert.True(SpinWait.SpinUntil(() => source.FramesReceived > 0, 5000));
+        source.Abort();
+
+        Assert.Null(source.ReaderStoppedReason);
+    }
 }

@@ -366,9 +366,13 @@ public sealed partial class WebcamSource : IDisposable
                     int read = stdout.Read(scratch, filled, frameBytes - filled);
                     if (read <= 0)
                     {
-                        ReaderStoppedReason = FramesReceived == 0
-                            ? "the camera produced no frames"
-                            : $"the camera stopped after {FramesReceived} frames";
+                        // A stop we asked for is not the camera stopping.
+                        if (_running)
+                        {
+                            ReaderStoppedReason = FramesReceived == 0
+                                ? "the camera produced no frames"
+                                : $"the camera stopped after {FramesReceived} frames";
+                        }
                         return;
                     }
                     filled += read;
@@ -376,7 +380,10 @@ public sealed partial class WebcamSource : IDisposable
             }
             catch (Exception e)
             {
-                ReaderStoppedReason = e.Message;
+                if (_running)
+                {
+                    ReaderStoppedReason = e.Message;
+                }
                 break;
             }
 
@@ -422,6 +429,7 @@ public sealed partial class WebcamSource : IDisposable
     /// </summary>
     private void Close(bool gracefully)
     {
+        _running = false;
         System.Diagnostics.Process? process = _process;
         _process = null;
         if (process is not null)
@@ -448,7 +456,6 @@ public sealed partial class WebcamSource : IDisposable
             process.Dispose();
         }
 
-        _running = false;
         _readThread?.Join(1500);
         _readThread = null;
     }
