@@ -199,4 +199,26 @@ public sealed class RecordingTests : IDisposable
 
         Assert.Null(source.ReaderStoppedReason);
     }
+
+    [Fact]
+    public void DisposingAStreamingCameraLetsFfmpegQuitOnItsQ()
+    {
+        // Stands in for ffmpeg on a camera: Debian's ffmpeg streams a test pattern, and the
+        // line after it is written only if ffmpeg returned by itself rather than being killed.
+        Directory.CreateDirectory(_folder);
+        string camera = Path.Combine(_folder, "camera.sh");
+        string exited = Path.Combine(_folder, "exited.txt");
+        File.WriteAllText(camera, "#!/bin/sh\nffmpeg -hide_banner -f lavfi -i testsrc=size=64x48:rate=30 -pix_fmt bgra -f rawvideo -\n"
+            + $"echo \"exit $?\" > '{exited}'\n");
+        File.SetUnixFileMode(camera, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var source = new WebcamSource(camera, "Camera");
+        source.Start();
+        Assert.Null(source.Error);
+        Assert.True(SpinWait.SpinUntil(() => source.FramesReceived >= 20, 10000));
+        source.Dispose();
+
+        Assert.True(File.Exists(exited), "ffmpeg was killed rather than quitting on its q");
+        Assert.Null(source.ReaderStoppedReason);
+    }
 }

@@ -366,8 +366,8 @@ public sealed partial class WebcamSource : IDisposable
                     int read = stdout.Read(scratch, filled, frameBytes - filled);
                     if (read <= 0)
                     {
-                        // A stop we asked for is not the camera stopping.
-                        if (_running)
+                        // A stop we asked for (Close clears _process first) is not the camera stopping.
+                        if (_process is not null)
                         {
                             ReaderStoppedReason = FramesReceived == 0
                                 ? "the camera produced no frames"
@@ -380,7 +380,7 @@ public sealed partial class WebcamSource : IDisposable
             }
             catch (Exception e)
             {
-                if (_running)
+                if (_process is not null)
                 {
                     ReaderStoppedReason = e.Message;
                 }
@@ -429,7 +429,6 @@ public sealed partial class WebcamSource : IDisposable
     /// </summary>
     private void Close(bool gracefully)
     {
-        _running = false;
         System.Diagnostics.Process? process = _process;
         _process = null;
         if (process is not null)
@@ -456,6 +455,7 @@ public sealed partial class WebcamSource : IDisposable
             process.Dispose();
         }
 
+        _running = false;
         _readThread?.Join(1500);
         _readThread = null;
     }
