@@ -186,15 +186,7 @@ public sealed class RecordingTests : IDisposable
     public void StoppingAStreamingCameraIsNotReportedAsTheCameraStopping()
     {
         // Stands in for ffmpeg: it reports a 32x24 output stream and streams black frames.
-        Directory.CreateDirectory(_folder);
-        string camera = Path.Combine(_folder, "camera.sh");
-        File.WriteAllText(camera, "#!/bin/sh\necho 'Output #0, rawvideo, to pipe:' >&2\necho '  Stream #0:0: Video: rawvideo, bgra, 32x24' >&2\nexec cat /dev/zero\n");
-        File.SetUnixFileMode(camera, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-
-        var source = new WebcamSource(camera, "Camera");
-        source.Start();
-        Assert.Null(source.Error);
-        Assert.True(SpinWait.SpinUntil(() => source.FramesReceived > 0, 5000));
+        WebcamSource source = StartCamera("echo 'Output #0, rawvideo, to pipe:' >&2\necho '  Stream #0:0: Video: rawvideo, bgra, 32x24' >&2\nexec cat /dev/zero\n", 1);
         source.Abort();
 
         Assert.Null(source.ReaderStoppedReason);
@@ -205,20 +197,29 @@ public sealed class RecordingTests : IDisposable
     {
         // Stands in for ffmpeg on a camera: Debian's ffmpeg streams a test pattern, and the
         // line after it is written only if ffmpeg returned by itself rather than being killed.
+        string exited = Path.Combine(_folder, "exited.txt");
+        WebcamSource source = StartCamera("ffmpeg -hide_banner -f lavfi -i testsrc=size=64x48:rate=30 -pix_fmt bgra -f rawvideo -\n"
+            + $"echo \"exit $?\" > '{exited}'\n", 20);
+        source.Dispose();
+
+        Assert.True(File.Exists(exited), "ffmpeg was killed rather than quitting on its q");
+        Assert.Null(source.ReaderStoppedReason);
+    }
+
+    /// <summary>
+    /// Starts a WebcamSource on a shell script standing in for ffmpeg, once it has read the given frames.
+    /// </summary>
+    private WebcamSource StartCamera(string script, int frames)
+    {
         Directory.CreateDirectory(_folder);
         string camera = Path.Combine(_folder, "camera.sh");
-        string exited = Path.Combine(_folder, "exited.txt");
-        File.WriteAllText(camera, "#!/bin/sh\nffmpeg -hide_banner -f lavfi -i testsrc=size=64x48:rate=30 -pix_fmt bgra -f rawvideo -\n"
-            + $"echo \"exit $?\" > '{exited}'\n");
+        File.WriteAllText(camera, "#!/bin/sh\n" + script);
         File.SetUnixFileMode(camera, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
         var source = new WebcamSource(camera, "Camera");
         source.Start();
         Assert.Null(source.Error);
-        Assert.True(SpinWait.SpinUntil(() => source.FramesReceived >= 20, 10000));
-        source.Dispose();
-
-        Assert.True(File.Exists(exited), "ffmpeg was killed rather than quitting on its q");
-        Assert.Null(source.ReaderStoppedReason);
+        Assert.True(SpinWait.SpinUntil(() => source.FramesReceived >= frames, 5000));
+        return source;
     }
 }
